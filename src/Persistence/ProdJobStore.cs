@@ -47,7 +47,7 @@ internal sealed class ProdJobStore
         }
     }
 
-    public ProdJobRecord Accept(ProdJob command, string payloadHash)
+    public ProdJobRecord? Accept(ProdJob command, string payloadHash)
     {
         lock (_gate)
         {
@@ -74,7 +74,7 @@ internal sealed class ProdJobStore
             // Accepted jobs store the full command, so they can be replayed through
             // GetAcceptedCommands and checked for identity collisions.
             SaveJob(record);
-            return record;
+            return null;
         }
     }
 

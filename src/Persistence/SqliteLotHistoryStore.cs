@@ -11,10 +11,10 @@ using Newtonsoft.Json;
 
 using Plugin.FlowNodes.Production.Services;
 
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Cfg;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Registration;
+using SDM.Core.Abstractions;
+using SDM.Core.Cfg;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.FlowNodes.Production.Persistence;
 

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using BRAVANIA.Eqp3C.Models;
-using BRAVANIA.Eqp3C.StateMachines;
-using BRAVANIA.Plugin.SDK;
+using SDM.Eqp3C.Models;
+using SDM.Eqp3C.StateMachines;
+using SDM.Plugin.SDK;
 
 namespace Plugin.FlowNodes.Production.Persistence;
 

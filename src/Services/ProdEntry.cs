@@ -240,6 +240,8 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             // fail with PROD.JOB.BUSY until the settle phase or MarkRecoveryAsync clears it.
             _activeJobId = command.JobId;
             Publish(bound);
+            // The bound job is Running while its flow runs, so the settle phase and Stop see it.
+            Update(command, ProdJobStatus.Running);
         }
         catch (ProdJobStoreException ex)
         {

@@ -91,6 +91,66 @@ internal sealed class ProductionRunFactory
             job.Items.Select(static x => x.Unit).ToArray());
     }
 
+    /// <summary>
+    /// The newest accepted job of the current work order and lot comes first, stamped with the
+    /// operator. Otherwise a routine job is made from the auto job sources' unit candidates, and
+    /// its work order and lot are started in the ledger so that the job matches them.
+    /// </summary>
+    public async Task<ProductionRunResolution> ResolveOrCreateAsync(
+        SDM.Plugin.SDK.ProductionOperatorRequest request, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var currentWorkOrderId = _workOrders.CurrentWorkOrder?.WorkOrderId;
+        var currentLotId = _workOrders.CurrentLot?.LotId;
+        var prepared = _store.GetAcceptedCommands().FirstOrDefault(job =>
+            StringComparer.Ordinal.Equals(job.WorkOrderId, currentWorkOrderId) &&
+            StringComparer.Ordinal.Equals(job.LotId, currentLotId));
+        if (prepared is not null)
+        {
+            return new ProductionRunResolution(WithOperator(prepared, request), false);
+        }
+
+        if (_activation.ActiveActivation is not { } activation || activation.ActivationId == Guid.Empty)
+            return Reject("PROD.ACTIVATION_MISSING", "没有精确活动配置，禁止启动生产 Job。");
+        if (_recipes is null)
+            return Reject("PROD.RECIPE_SYSTEM_MISSING", "配方系统不可用，无法自动建立生产 Job。");
+        if (_recipes.CurrentRecipeId is not { } recipeId || string.IsNullOrWhiteSpace(_recipes.CurrentRecipeName))
+            return Reject("PROD.RECIPE_NOT_SELECTED", "尚未选择配方，无法自动建立生产 Job。");
+        var candidates = _autoJobSources.Select(static source => source.GetUnitCandidates())
+            .FirstOrDefault(static offered => offered.Count > 0);
+        if (candidates is null)
+            return Reject("PROD.AUTO_JOB.NO_MATERIAL", "上料口没有可生产的物料。");
+        var equipmentRef = _deviceTree?.EquipmentId;
+        if (string.IsNullOrWhiteSpace(equipmentRef))
+            return Reject("PROD.EQUIPMENT_MISSING", "设备部件树中没有设备。");
+
+        var identity = _identityGenerator.Create(DateTimeOffset.Now, candidates, _store.HasIdentityCollision);
+        await _workOrders.StartWorkOrderAsync(
+            new SDM.Eqp3C.Models.WorkOrder
+            {
+                WorkOrderId = identity.WorkOrderId,
+                ProductName = _recipes.CurrentRecipeName,
+                PlannedQuantity = identity.Units.Count,
+                CreatedAt = identity.StartedAt
+            },
+            new SDM.Plugin.SDK.ProductionLot
+            {
+                LotId = identity.LotId,
+                PlannedQuantity = identity.Units.Count,
+                StartTime = identity.StartedAt.LocalDateTime,
+                Stage = SDM.Plugin.SDK.ProductionStage.Waiting
+            },
+            cancellationToken).ConfigureAwait(false);
+
+        var items = identity.Units.Select((unit, index) => new SDM.Plugin.SDK.ProdJobItem(
+            candidates[index].SelectionId, unit, candidates[index].ExpectedType, candidates[index].ExpectedConditions)).ToArray();
+        var job = new SDM.Plugin.SDK.ProdJob(
+            $"CMD-{identity.JobId}", identity.JobId, $"COR-{identity.JobId}", identity.WorkOrderId, identity.LotId,
+            recipeId, _recipes.CurrentRecipeVersionNo, equipmentRef, ProductionCapability, items,
+            new Dictionary<string, string>(), SDM.Plugin.SDK.ProdStart.Yes, OperatorName(request), request.Source.ToString());
+        return new ProductionRunResolution(job, true);
+    }
+
     private static SDM.Plugin.SDK.ProdJob WithOperator(
         SDM.Plugin.SDK.ProdJob job, SDM.Plugin.SDK.ProductionOperatorRequest request) =>
         job with { StartedBy = OperatorName(request), StartSource = request.Source.ToString() };

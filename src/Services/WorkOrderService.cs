@@ -455,8 +455,8 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
     /// </summary>
     private static LotStageTrigger ToLotStageTrigger(ProductionStage target) => target switch
     {
-        ProductionStage.Processing => LotStageTrigger.BeginProcessing,
-        ProductionStage.Inspection => LotStageTrigger.BeginInspection,
+        ProductionStage.InProcess => LotStageTrigger.BeginProcessing,
+        ProductionStage.InInspection => LotStageTrigger.BeginInspection,
         ProductionStage.Unloading => LotStageTrigger.BeginUnloading,
         _ => LotStageTrigger.BeginLoading
     };
