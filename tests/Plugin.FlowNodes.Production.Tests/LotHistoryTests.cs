@@ -22,9 +22,10 @@ public sealed class LotHistoryTests
     }
 
     [Theory]
-    [InlineData(30, 1)]
-    [InlineData(0, 2)]
-    public async Task TheConfiguredRetentionPrunesExpiredLotsAtStart(int retentionDays, int kept)
+    [InlineData("30", 1)]
+    [InlineData("0", 2)]
+    [InlineData("\"a month\"", 2)]
+    public async Task TheConfiguredRetentionPrunesExpiredLotsAtStart(string retentionDays, int kept)
     {
         await using var h = Harness.Create();
         Directory.CreateDirectory(Path.Combine(h.Folder, "Cfg"));
@@ -39,5 +40,6 @@ public sealed class LotHistoryTests
         var left = await again.Host.Resolve<ILotHistoryStore>().QueryAsync(DateTime.Now.AddDays(-400), DateTime.Now);
         Assert.Equal(kept, left.Count);
         Assert.Equal("NEW", left[0].LotId);
+        Assert.Equal(retentionDays.StartsWith('"'), again.Host.Log.Lines.Any(line => line.Contains("读取 Production 配置失败")));
     }
 }
