@@ -171,12 +171,7 @@ public sealed class ProductionJobTests
     [Fact]
     public async Task AControlOnAFinishedJobReturnsItsStatusWithoutAMachineCall()
     {
-        await using var h = Harness.Create().WithEquipment();
-        await h.StartWorkOrderAsync();
-        var run = h.Entry.RunAsync(Harness.Job());
-        await h.WaitRunningAsync("JOB-1");
-        h.Host.Flow.Finish(success: true);
-        await run;
+        await using var h = await CompletedJobAsync();
 
         var result = await h.Entry.AbortAsync("JOB-1", "CTL-9", "COR-JOB-1");
 
