@@ -285,13 +285,14 @@ internal sealed class ProdJobStore
                     return;
                 }
                 // A start-requested job that was only Accepted, or a job that was Queued, Ready,
-                // Active or Stopping, cannot be proven finished. It is marked RecoveryRequired and
-                // its material status becomes Unknown.
+                // Bound, Active, Running, Stopping or Aborting, cannot be proven finished. It is
+                // marked RecoveryRequired and its material status becomes Unknown.
                 var pendingStart = value.Status == ProdJobStatus.Accepted
                     && value.Command?.Start == ProdStart.Yes;
                 var recovery = pendingStart
-                    || (value.Status is ProdJobStatus.Queued or ProdJobStatus.Ready
-                        or ProdJobStatus.Active or ProdJobStatus.Stopping);
+                    || (value.Status is ProdJobStatus.Queued or ProdJobStatus.Ready or ProdJobStatus.Bound
+                        or ProdJobStatus.Active or ProdJobStatus.Running or ProdJobStatus.Stopping
+                        or ProdJobStatus.Aborting);
                 _jobs[key] = recovery ? value with
                 {
                     Status = ProdJobStatus.RecoveryRequired,

@@ -237,7 +237,7 @@ public sealed class ProductionJobTests
         var snapshot = JObject.Parse(File.ReadAllText(path));
         var record = snapshot["Jobs"]!["JOB-1"]!;
         if (leftAs == "Start") record["Command"]!["Start"] = (int)ProdStart.Yes;
-        else record["Status"] = (int)ProdJobStatus.Stopping;
+        else record["Status"] = (int)ProdJobStatus.Running;
         File.WriteAllText(path, snapshot.ToString());
 
         await using var again = h.Restart();
