@@ -205,13 +205,13 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             : new ProductionOperatorResult(false, result.Error ?? result.Message ?? "复位失败。", "PROD.RESET.FAILED");
     }
     /// <summary>
-    /// Runs an accepted job in three gated phases: bind and claim the active slot, run the flow
-    /// unlocked, then settle the final status. Only a job still in Accepted is started; any other
-    /// status is returned as it stands.
+    /// Runs an accepted job in three phases: bind, claim the active slot and start the flow under
+    /// the gate, await the flow unlocked, then settle the final status under the gate. Only a job
+    /// still in Accepted is started; any other status is returned as it stands.
     /// </summary>
     private async Task<ProdResult> ExecuteAcceptedAsync(ProdJob command, CancellationToken cancellationToken)
     {
-        StateFlowRunResult? flowResult = null; ProdJobRecord job; ProdResult? invalid; ProductionStartContext? startContext = null;
+        StateFlowRunResult? flowResult = null; ProdJobRecord job; ProdResult? invalid; ProductionStartContext? startContext = null; Task<StateFlowRunResult> flowTask;
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -242,6 +242,9 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             Publish(bound);
             // The bound job is Running while its flow runs, so the settle phase and Stop see it.
             Update(command, ProdJobStatus.Running);
+            // The flow is started before the gate is released, so a Stop or Abort that takes the
+            // gate next finds it running. An exception from the call itself is rethrown by the await below.
+            try { flowTask = _flow.StartProductionAsync(startContext, cancellationToken); } catch (Exception ex) { flowTask = Task.FromException<StateFlowRunResult>(ex); }
         }
         catch (ProdJobStoreException ex)
         {
@@ -259,13 +262,13 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
         finally
         { _gate.Release(); }
 
-        // The flow runs outside the gate so Stop, Abort and other requests can take the gate while
-        // production is in progress.
+        // The flow is awaited outside the gate so Stop, Abort and other requests can take the gate
+        // while production is in progress.
         try
         {
             // Any failure here leaves the real machine state unknown, so the job is marked
             // RecoveryRequired before the exception is rethrown.
-            flowResult = await _flow.StartProductionAsync(startContext!, cancellationToken).ConfigureAwait(false);
+            flowResult = await flowTask.ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {

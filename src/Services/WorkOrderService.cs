@@ -49,6 +49,9 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
 
     private readonly object _gate = new();
 
+    /// <summary>Serialises Persist, so snapshots reach the disk in the order they were captured.</summary>
+    private readonly object _persistGate = new();
+
     /// <summary>当前工单（无则 null）。</summary>
     private WorkOrder? _workOrder;
 
@@ -169,7 +172,15 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
         {
             // 被覆盖的旧批次在覆盖前封装入库
             replacedLotRecord = CaptureLotHistoryLocked(DateTime.Now);
+        }
 
+        // The history append runs before the ledger switches and outside the lock, since an await
+        // cannot sit inside a lock block. If the store throws or the token is cancelled, the
+        // exception propagates and the ledger, its snapshot and the replaced lot stay as they were.
+        await AppendLotHistoryAsync(replacedLotRecord, cancellationToken).ConfigureAwait(false);
+
+        lock (_gate)
+        {
             UnregisterMachineLocked();
             _workOrder = workOrder;
             _isMaterialLoaded = false;
@@ -185,11 +196,6 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
             });
             _lotParameters.Clear();
         }
-
-        // The history append runs after the lock is released, since an await cannot sit inside a
-        // lock block. If the store throws, the exception propagates and the Persist and events
-        // below are skipped, even though the in-memory state has already switched to the new lot.
-        await AppendLotHistoryAsync(replacedLotRecord, cancellationToken).ConfigureAwait(false);
 
         // Persist takes the gate itself, so it must be called outside the lock block above.
         Persist();
@@ -211,7 +217,13 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
 
             // 结束的批次封装入库
             finishedLotRecord = CaptureLotHistoryLocked(DateTime.Now);
+        }
 
+        // As in StartWorkOrderAsync, the lot is archived before the ledger clears.
+        await AppendLotHistoryAsync(finishedLotRecord, cancellationToken).ConfigureAwait(false);
+
+        lock (_gate)
+        {
             UnregisterMachineLocked();
             _workOrder = null;
             _isMaterialLoaded = false;
@@ -221,8 +233,6 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
             _stageTrace.Clear();
             _lotParameters.Clear();
         }
-
-        await AppendLotHistoryAsync(finishedLotRecord, cancellationToken).ConfigureAwait(false);
 
         Persist();
         // The log line is written only when a work order existed, but all three events are always
@@ -527,24 +537,28 @@ public sealed class WorkOrderService : IWorkOrderService, IProcessRunContextProv
 
         WorkOrderSnapshotDto snapshot;
         // The snapshot is captured under the lock, while the file write happens outside it, so
-        // disk I/O never blocks readers of the ledger.
-        lock (_gate)
+        // disk I/O never blocks readers of the ledger. The persist lock keeps capture and write in
+        // one order, so an older snapshot is never written over a newer one.
+        lock (_persistGate)
         {
-            RolloverScanCountIfNeeded();
-            snapshot = WorkOrderSnapshotDto.Capture(_workOrder, _isMaterialLoaded, _lot, _checklist,
-                _scanStation, _scanCountDate, _stageTrace, _lotParameters);
-        }
+            lock (_gate)
+            {
+                RolloverScanCountIfNeeded();
+                snapshot = WorkOrderSnapshotDto.Capture(_workOrder, _isMaterialLoaded, _lot, _checklist,
+                    _scanStation, _scanCountDate, _stageTrace, _lotParameters);
+            }
 
-        try
-        {
-            var path = _storagePath.GetStatePath("production", "work-order-state.json");
-            // Only IO and access errors are caught and logged. The in-memory state stays
-            // authoritative, and the next mutation retries the write.
-            _jsonStore.WriteAtomic(path, snapshot);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            _logger?.Error("[WorkOrder] 快照写入失败：" + ex.Message, null);
+            try
+            {
+                var path = _storagePath.GetStatePath("production", "work-order-state.json");
+                // Only IO and access errors are caught and logged. The in-memory state stays
+                // authoritative, and the next mutation retries the write.
+                _jsonStore.WriteAtomic(path, snapshot);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger?.Error("[WorkOrder] 快照写入失败：" + ex.Message, null);
+            }
         }
     }
 

@@ -1,5 +1,6 @@
 using Plugin.FlowNodes.Production;
 using Plugin.FlowNodes.Production.Persistence;
+using Prism.Modularity;
 using SDM.Eqp3C.Abstractions;
 using SDM.Eqp3C.Models;
 using SDM.Equipment.States;
@@ -15,12 +16,12 @@ internal sealed class Harness : IAsyncDisposable
 
     private readonly bool _ownsFolder;
 
-    private Harness(string folder, bool ownsFolder)
+    private Harness(string folder, bool ownsFolder, IModule? module = null)
     {
         Folder = folder;
         _ownsFolder = ownsFolder;
         Host = new PlatformHost(folder);
-        Host.Load(new ProductionModule());
+        Host.Load(module ?? new ProductionModule());
     }
 
     public string Folder { get; }
@@ -30,8 +31,9 @@ internal sealed class Harness : IAsyncDisposable
     public IProductionOperatorControl Operator => Host.Resolve<IProductionOperatorControl>();
     public ProdJobStore Store => Host.Resolve<ProdJobStore>();
 
-    public static Harness Create() =>
-        new(Path.Combine(Path.GetTempPath(), "prod-tests-" + Guid.NewGuid().ToString("N")), true);
+    /// <summary>A new host on a new folder, loading ProductionModule or a module that wraps it.</summary>
+    public static Harness Create(IModule? module = null) =>
+        new(Path.Combine(Path.GetTempPath(), "prod-tests-" + Guid.NewGuid().ToString("N")), true, module);
 
     /// <summary>A new host on the same data folder, as after a restart.</summary>
     public Harness Restart() => new(Folder, false);

@@ -1,6 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Plugin.FlowNodes.Production.Persistence;
+using Prism.Ioc;
+using Prism.Modularity;
 using SDM.Equipment.States;
+using SDM.Host;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Behavior;
 using SDM.Process.Models;
@@ -169,6 +173,21 @@ public sealed class ProductionJobTests
     }
 
     [Fact]
+    public async Task AStopIssuedAsProductionStartsStopsTheFlow()
+    {
+        var flow = new StopAtStartFlow();
+        await using var h = Harness.Create(flow).WithEquipment();
+        flow.Host = h.Host;
+        await h.StartWorkOrderAsync();
+
+        var run = h.Entry.RunAsync(Harness.Job());
+        var stop = await flow.Stop!;
+
+        Assert.Equal(StateFlowRunStatus.Stopped, h.Host.Flow.Current!.Status);
+        Assert.Equal((ProdJobStatus.Stopped, ProdJobStatus.Stopped), (stop.Status, (await run).Status));
+    }
+
+    [Fact]
     public async Task AControlOnAFinishedJobReturnsItsStatusWithoutAMachineCall()
     {
         await using var h = await CompletedJobAsync();
@@ -273,6 +292,37 @@ public sealed class ProductionJobTests
         h.Host.Recipes.Select(Harness.RecipeId, 1);
 
         Assert.Equal(1, changes);
+    }
+
+    /// <summary>
+    /// ProductionModule with the host's flow behind a runner that issues an operator Stop of JOB-1
+    /// the moment production is asked to start.
+    /// </summary>
+    private sealed class StopAtStartFlow : IModule, IStateFlowRunner
+    {
+        private readonly ProductionModule _module = new();
+        public PlatformHost? Host;
+        public Task<ProdResult>? Stop;
+
+        public void RegisterTypes(IContainerRegistry registry)
+        {
+            _module.RegisterTypes(registry);
+            ((IContainerExtension)registry).Register(ServiceDescriptor.Singleton<IStateFlowRunner>(this));
+        }
+
+        public void OnInitialized(IContainerProvider provider) => _module.OnInitialized(provider);
+
+        public Task<StateFlowRunResult> StartProductionAsync(ProductionStartContext context, CancellationToken ct = default)
+        {
+            Stop = Host!.Resolve<IProdEntry>().StopAsync("JOB-1", "CTL-1", "COR-JOB-1");
+            return Host.Flow.StartProductionAsync(context, ct);
+        }
+
+        public Task<StateFlowRunResult> StopProductionAsync(CancellationToken ct = default) => Host!.Flow.StopProductionAsync(ct);
+        public Task<StateFlowRunResult> AbortProductionAsync(CancellationToken ct = default) => Host!.Flow.AbortProductionAsync(ct);
+        public Task<StateFlowRunResult> PauseProductionAsync(CancellationToken ct = default) => Host!.Flow.PauseProductionAsync(ct);
+        public Task<StateFlowRunResult> ResumeProductionAsync(CancellationToken ct = default) => Host!.Flow.ResumeProductionAsync(ct);
+        public Task<StateFlowRunResult> ResetProductionAsync(CancellationToken ct = default) => Host!.Flow.ResetProductionAsync(ct);
     }
 
     private static async Task<Harness> CompletedJobAsync(int units = 2)

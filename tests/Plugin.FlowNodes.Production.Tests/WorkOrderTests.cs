@@ -95,6 +95,25 @@ public sealed class WorkOrderTests
     }
 
     [Fact]
+    public async Task ACancelledStartOrCompletionLeavesTheLedgerAndItsLotAsTheyWere()
+    {
+        await using var h = Harness.Create();
+        await h.StartWorkOrderAsync("WO-1", "LOT-1");
+        h.WorkOrders.RecordPieceCompleted();
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => h.WorkOrders.StartWorkOrderAsync(
+            new WorkOrder { WorkOrderId = "WO-2" }, new ProductionLot { LotId = "LOT-2" }, cancelled.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => h.WorkOrders.CompleteWorkOrderAsync(cancelled.Token));
+
+        Assert.Equal(("WO-1", "LOT-1", 1), (h.WorkOrders.CurrentWorkOrder?.WorkOrderId, h.WorkOrders.CurrentLot?.LotId, h.WorkOrders.CurrentLot?.CompletedQuantity));
+        await h.WorkOrders.CompleteWorkOrderAsync();
+        var record = Assert.Single(await h.Host.Resolve<ILotHistoryStore>().QueryAsync(DateTime.Today.AddDays(-1), DateTime.Now.AddMinutes(1)));
+        Assert.Equal(("LOT-1", 1), (record.LotId, record.CompletedQuantity));
+    }
+
+    [Fact]
     public async Task MaterialLoadedCountsOnlyWithinAWorkOrder()
     {
         await using var h = Harness.Create();
