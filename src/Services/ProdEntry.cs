@@ -243,7 +243,8 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             // The bound job is Running while its flow runs, so the settle phase and Stop see it.
             Update(command, ProdJobStatus.Running);
             // The flow is started before the gate is released, so a Stop or Abort that takes the
-            // gate next finds it running. An exception from the call itself is rethrown by the await below.
+            // gate next finds it running. An exception from the call itself is rethrown by the
+            // await below.
             try { flowTask = _flow.StartProductionAsync(startContext, cancellationToken); } catch (Exception ex) { flowTask = Task.FromException<StateFlowRunResult>(ex); }
         }
         catch (ProdJobStoreException ex)
