@@ -1,7 +1,10 @@
+using SDM.Equipment.Parts;
 using SDM.Eqp3C.Abstractions;
+using SDM.Eqp3C.Models;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Behavior;
 using SDM.Plugin.SDK.Registration;
+using SDM.Recipe.Abstractions;
 using Plugin.FlowNodes.Production.Persistence;
 
 namespace Plugin.FlowNodes.Production.Services;
@@ -24,22 +27,22 @@ internal sealed class ProductionRunFactory
     /// </summary>
     private const string ProductionCapability = "Production";
 
-    private readonly SDM.Eqp3C.Abstractions.IWorkOrderService _workOrders;
+    private readonly IWorkOrderService _workOrders;
     private readonly ProdJobStore _store;
-    private readonly SDM.Plugin.SDK.Behavior.IMachineActivationService _activation;
+    private readonly IMachineActivationService _activation;
     private readonly ProductionTimeIdentityGenerator _identityGenerator;
-    private readonly SDM.Recipe.Abstractions.IRecipeSystem? _recipes;
-    private readonly SDM.Equipment.Parts.IDevicePartTree? _deviceTree;
-    private readonly IReadOnlyList<SDM.Plugin.SDK.IProductionAutoJobSource> _autoJobSources;
+    private readonly IRecipeSystem? _recipes;
+    private readonly IDevicePartTree? _deviceTree;
+    private readonly IReadOnlyList<IProductionAutoJobSource> _autoJobSources;
 
     public ProductionRunFactory(
-        SDM.Eqp3C.Abstractions.IWorkOrderService workOrders,
+        IWorkOrderService workOrders,
         ProdJobStore store,
-        SDM.Plugin.SDK.Behavior.IMachineActivationService activation,
+        IMachineActivationService activation,
         ProductionTimeIdentityGenerator identityGenerator,
-        SDM.Recipe.Abstractions.IRecipeSystem? recipes = null,
-        SDM.Equipment.Parts.IDevicePartTree? deviceTree = null,
-        IEnumerable<SDM.Plugin.SDK.IProductionAutoJobSource>? autoJobSources = null)
+        IRecipeSystem? recipes = null,
+        IDevicePartTree? deviceTree = null,
+        IEnumerable<IProductionAutoJobSource>? autoJobSources = null)
     {
         ArgumentNullException.ThrowIfNull(workOrders);
         ArgumentNullException.ThrowIfNull(store);
@@ -53,14 +56,14 @@ internal sealed class ProductionRunFactory
         _deviceTree = deviceTree;
         // The sources are copied into an array once, so later enumeration never re-runs the
         // caller's sequence; a null argument yields an empty list.
-        _autoJobSources = autoJobSources?.ToArray() ?? Array.Empty<SDM.Plugin.SDK.IProductionAutoJobSource>();
+        _autoJobSources = autoJobSources?.ToArray() ?? Array.Empty<IProductionAutoJobSource>();
     }
 
     /// <summary>
     /// Throws ProdJobStoreException when no work order or lot is active, or when the job's work
     /// order or lot id differs from the active ones.
     /// </summary>
-    public SDM.Plugin.SDK.ProductionIdentitySnapshot CreateSnapshot(SDM.Plugin.SDK.ProdJob job)
+    public ProductionIdentitySnapshot CreateSnapshot(ProdJob job)
     {
         var workOrder = _workOrders.CurrentWorkOrder ??
             throw new ProdJobStoreException("PROD.WORK_ORDER_NOT_ACTIVE", "当前没有生效工单。");
@@ -77,8 +80,8 @@ internal sealed class ProductionRunFactory
 
         // The start time comes from the active lot, not from the job, and the unit count equals
         // the job's item count.
-        return new SDM.Plugin.SDK.ProductionIdentitySnapshot(
-            SDM.Plugin.SDK.ProductionRunKind.Routine,
+        return new ProductionIdentitySnapshot(
+            ProductionRunKind.Routine,
             job.JobId,
             job.CorrelationId,
             job.WorkOrderId,
@@ -97,7 +100,7 @@ internal sealed class ProductionRunFactory
     /// its work order and lot are started in the ledger so that the job matches them.
     /// </summary>
     public async Task<ProductionRunResolution> ResolveOrCreateAsync(
-        SDM.Plugin.SDK.ProductionOperatorRequest request, CancellationToken cancellationToken)
+        ProductionOperatorRequest request, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
         var currentWorkOrderId = _workOrders.CurrentWorkOrder?.WorkOrderId;
@@ -126,33 +129,33 @@ internal sealed class ProductionRunFactory
 
         var identity = _identityGenerator.Create(DateTimeOffset.Now, candidates, _store.HasIdentityCollision);
         await _workOrders.StartWorkOrderAsync(
-            new SDM.Eqp3C.Models.WorkOrder
+            new WorkOrder
             {
                 WorkOrderId = identity.WorkOrderId,
                 ProductName = _recipes.CurrentRecipeName,
                 PlannedQuantity = identity.Units.Count,
                 CreatedAt = identity.StartedAt
             },
-            new SDM.Plugin.SDK.ProductionLot
+            new ProductionLot
             {
                 LotId = identity.LotId,
                 PlannedQuantity = identity.Units.Count,
                 StartTime = identity.StartedAt.LocalDateTime,
-                Stage = SDM.Plugin.SDK.ProductionStage.Waiting
+                Stage = ProductionStage.Waiting
             },
             cancellationToken).ConfigureAwait(false);
 
-        var items = identity.Units.Select((unit, index) => new SDM.Plugin.SDK.ProdJobItem(
+        var items = identity.Units.Select((unit, index) => new ProdJobItem(
             candidates[index].SelectionId, unit, candidates[index].ExpectedType, candidates[index].ExpectedConditions)).ToArray();
-        var job = new SDM.Plugin.SDK.ProdJob(
+        var job = new ProdJob(
             $"CMD-{identity.JobId}", identity.JobId, $"COR-{identity.JobId}", identity.WorkOrderId, identity.LotId,
             recipeId, _recipes.CurrentRecipeVersionNo, equipmentRef, ProductionCapability, items,
-            new Dictionary<string, string>(), SDM.Plugin.SDK.ProdStart.Yes, OperatorName(request), request.Source.ToString());
+            new Dictionary<string, string>(), ProdStart.Yes, OperatorName(request), request.Source.ToString());
         return new ProductionRunResolution(job, true);
     }
 
-    private static SDM.Plugin.SDK.ProdJob WithOperator(
-        SDM.Plugin.SDK.ProdJob job, SDM.Plugin.SDK.ProductionOperatorRequest request) =>
+    private static ProdJob WithOperator(
+        ProdJob job, ProductionOperatorRequest request) =>
         job with { StartedBy = OperatorName(request), StartSource = request.Source.ToString() };
     /// <summary>
     /// A blank or whitespace requester falls back to "Operator"; any other value is trimmed.
