@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Registration;
 
@@ -31,15 +34,15 @@ internal sealed class ProductionTimeIdentityGenerator
         var local = startedAt.ToLocalTime();
         // Gives e.g. 20240102-030405678 for 03:04:05.678 local on 2 Jan 2024; it is shared by all
         // three ids.
-        var base14 = local.ToString("yyyyMMdd-HHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
-        var serialStamp = local.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
+        var idStamp = local.ToString("yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture);
+        var serialStamp = local.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture);
 
         for (var suffix = 1; suffix <= 999; suffix++)
         {
-            var suffixText = suffix.ToString("D3", System.Globalization.CultureInfo.InvariantCulture);
-            var jobId = $"JOB-{base14}-{suffixText}";
-            var workOrderId = $"WO-{base14}-{suffixText}";
-            var lotId = $"LOT-{base14}-{suffixText}";
+            var suffixText = suffix.ToString("D3", CultureInfo.InvariantCulture);
+            var jobId = $"JOB-{idStamp}-{suffixText}";
+            var workOrderId = $"WO-{idStamp}-{suffixText}";
+            var lotId = $"LOT-{idStamp}-{suffixText}";
             var units = candidates.Select((candidate, index) =>
             {
                 var port = NormalizeLoadPort(candidate.LoadPortKey);
@@ -75,7 +78,7 @@ internal sealed class ProductionTimeIdentityGenerator
                 return new ProductionTimeIdentity(jobId, workOrderId, lotId, startedAt, units);
             }
         }
-        throw new ProdJobStoreException("PROD.IDENTITY.EXHAUSTED", $"启动时间 {base14} 的生产身份冲突后缀已耗尽。");
+        throw new ProdJobStoreException("PROD.IDENTITY.EXHAUSTED", $"启动时间 {idStamp} 的生产身份冲突后缀已耗尽。");
     }
 
     /// <summary>
@@ -84,7 +87,7 @@ internal sealed class ProductionTimeIdentityGenerator
     /// </summary>
     internal static string NormalizeLoadPort(string value)
     {
-        var builder = new System.Text.StringBuilder(value.Length);
+        var builder = new StringBuilder(value.Length);
         foreach (var item in value.Trim().ToUpperInvariant())
         {
             if (char.IsLetterOrDigit(item) || item is '-' or '_')
