@@ -289,7 +289,7 @@ FROM production_run
                         reader.GetString(13)));
                 }
             }
-            return (IReadOnlyList<ProductionRunHistorySummary>)result;
+            return result;
         }, cancellationToken);
     }
 
@@ -325,7 +325,7 @@ FROM production_unit WHERE job_id=@job ORDER BY slot_no
                         reader.IsDBNull(7) ? null : Parse(reader.GetString(7))));
                 }
             }
-            return (IReadOnlyList<ProductionUnitHistoryDetail>)result;
+            return result;
         }, cancellationToken);
     }
 

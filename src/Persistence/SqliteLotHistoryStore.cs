@@ -303,8 +303,8 @@ public sealed class SqliteLotHistoryStore : ILotHistoryStore
         {
             // Only InvalidOperationException falls back to 365 days; any other exception from Load
             // escapes the constructor.
-            logger?.Warn($"[LotHistoryStore] 读取 Production 配置失败（按默认保留 {365} 天）: {exception.Message}");
-            return 365;
+            logger?.Warn($"[LotHistoryStore] 读取 Production 配置失败（按默认保留 {ProductionHistoryOptions.DefaultRetentionDays} 天）: {exception.Message}");
+            return ProductionHistoryOptions.DefaultRetentionDays;
         }
     }
 
