@@ -111,10 +111,10 @@ VALUES(@unit, @job, @generated, @scanned, @loadPort, @slot, 'Running', @started,
                 using var connection = Open();
                 using var transaction = connection.BeginTransaction();
                 var completed = Math.Max(0, lot?.CompletedQuantity ?? 0);
-                var workerCompleted = record.Status == ProdJobStatus.Completed
+                var runCompleted = record.Status == ProdJobStatus.Completed
                     ? Math.Max(completed, record.Command?.Items.Count ?? 0)
                     : completed;
-                var defects = Math.Clamp(lot?.DefectQuantity ?? 0, 0, workerCompleted);
+                var defects = Math.Clamp(lot?.DefectQuantity ?? 0, 0, runCompleted);
                 var terminal = IsTerminal(record.Status);
                 using (var command = connection.CreateCommand())
                 {
@@ -126,8 +126,8 @@ SET completed_quantity=@completed, good_quantity=@good, defect_quantity=@defect,
     status=@status
 WHERE job_id=@job
 """;
-                    command.Parameters.AddWithValue("@completed", workerCompleted);
-                    command.Parameters.AddWithValue("@good", workerCompleted - defects);
+                    command.Parameters.AddWithValue("@completed", runCompleted);
+                    command.Parameters.AddWithValue("@good", runCompleted - defects);
                     command.Parameters.AddWithValue("@defect", defects);
                     command.Parameters.AddWithValue("@terminal", terminal ? 1 : 0);
                     command.Parameters.AddWithValue("@ended", Format(record.UpdatedAt));
