@@ -174,10 +174,10 @@ internal sealed class ProdJobStore
             var serials = generatedSerialNumbers.ToHashSet(StringComparer.Ordinal);
             // A new job collides if any stored job shares its JobId, WorkOrderId or LotId, or
             // holds one of its generated serials as either a generated or a scanned serial.
-            return _jobs.ContainsKey(jobId) || _jobs.Values.Any(record => record.Command is { } @command
-                && (StringComparer.Ordinal.Equals(@command.WorkOrderId, workOrderId)
-                    || StringComparer.Ordinal.Equals(@command.LotId, lotId)
-                    || @command.Items.Any(item => serials.Contains(item.Unit.GeneratedSerialNumber)
+            return _jobs.ContainsKey(jobId) || _jobs.Values.Any(record => record.Command is { } command
+                && (StringComparer.Ordinal.Equals(command.WorkOrderId, workOrderId)
+                    || StringComparer.Ordinal.Equals(command.LotId, lotId)
+                    || command.Items.Any(item => serials.Contains(item.Unit.GeneratedSerialNumber)
                         || item.Unit.ScannedSerialNumber is not null
                         && serials.Contains(item.Unit.ScannedSerialNumber))));
         }
