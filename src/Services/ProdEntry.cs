@@ -12,6 +12,7 @@ using System.Data;
 using SDM.Recipe.Abstractions;
 using SDM.Recipe.Events;
 using SDM.Equipment.Operation;
+using SDM.Equipment.States;
 using Plugin.FlowNodes.Production.Persistence;
 using SDM.Eqp3C.Models;
 namespace Plugin.FlowNodes.Production.Services;
@@ -85,7 +86,7 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
         {
             // A faulted store cannot record outcomes, so no new work is accepted and callers are
             // told recovery is required.
-            if (_store.TryGetFault(out var storeFault)) return Reject(command.JobId, ProdJobStatus.RecoveryRequired, "PROD.STORE.FAULTED", storeFault!);
+            if (_store.TryGetFault(out var storeFault)) return Reject(command.JobId, ProdJobStatus.RecoveryRequired, "PROD.STORE.FAULTED", storeFault);
             var invalid = Validate(command);
             if (invalid is not null) return invalid;
             var businessError = ValidateWorkOrder(command);
@@ -93,7 +94,7 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             // Only one JobId may be active. Resubmitting the active JobId passes here so the store
             // can answer it idempotently.
             if (_activeJobId is not null && !StringComparer.Ordinal.Equals(_activeJobId, command.JobId)) return Reject(command.JobId, ProdJobStatus.Rejected, "PROD.JOB.BUSY", $"Job {_activeJobId} 仍在运行，不能并发启动另一 Job。");
-            ProdJobRecord existing;
+            ProdJobRecord? existing;
             // The store is given a SHA-256 of the JSON-serialised job. A non-null return means
             // this JobId already exists and its stored record is replayed; a conflicting
             // resubmission surfaces as ProdJobStoreException.
@@ -154,12 +155,12 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
         ProductionRunResolution resolution;
         try
         {
-            if (_store.TryGetFault(out var storeFault)) return Reject(string.Empty, ProdJobStatus.RecoveryRequired, "PROD.STORE.FAULTED", storeFault!);
+            if (_store.TryGetFault(out var storeFault)) return Reject(string.Empty, ProdJobStatus.RecoveryRequired, "PROD.STORE.FAULTED", storeFault);
             resolution = await _runFactory.ResolveOrCreateAsync(request, cancellationToken).ConfigureAwait(false);
             if (!resolution.Success) return Reject(string.Empty, ProdJobStatus.Rejected, resolution.ReasonCode, resolution.Reason);
             if (resolution.RequiresAcceptance)
             {
-                ProdJobRecord existing;
+                ProdJobRecord? existing;
                 try { existing = _store.Accept(resolution.Job!, Hash(resolution.Job!)); }
                 catch (ProdJobStoreException ex) { return Reject(resolution.Job!.JobId, ProdJobStatus.Rejected, ex.Code, ex.Message); }
                 if (existing is not null) return ToResult(existing);
@@ -230,7 +231,7 @@ internal sealed class ProdEntry : IProdEntry, IProductionOperatorControl, IProdu
             if (activationId == Guid.Empty) return ToResult(Update(command, ProdJobStatus.Rejected, reasonCode: "PROD.ACTIVATION_MISSING", reason: "没有精确活动配置，禁止启动生产 Job。"));
             if (string.IsNullOrWhiteSpace(preparation.Start.Binding.ChamberKey)) return ToResult(Update(command, ProdJobStatus.Rejected, reasonCode: "PROD.CHAMBER_KEY_MISSING", reason: "冻结执行绑定缺少 ChamberKey。"));
             var bindingSnapshot = _bindings.ActiveSnapshot;
-            if (bindingSnapshot is null || !bindingSnapshot.FlowSlots.TryGetValue(SDM.Equipment.States.EquipmentState.Running, out var flowSlot)) return ToResult(Update(command, ProdJobStatus.Rejected, reasonCode: "PROD.FLOW_BINDING_MISSING", reason: "活动配置缺少 Running Flow 绑定。"));
+            if (bindingSnapshot is null || !bindingSnapshot.FlowSlots.TryGetValue(EquipmentState.Running, out var flowSlot)) return ToResult(Update(command, ProdJobStatus.Rejected, reasonCode: "PROD.FLOW_BINDING_MISSING", reason: "活动配置缺少 Running Flow 绑定。"));
             // UnitIds are replaced with the job's own item order, so the flow sees exactly the
             // units validated in this request.
             startContext = new ProductionStartContext(_runFactory.CreateSnapshot(command), activationId, bindingSnapshot.SnapshotId, flowSlot.FlowId, preparation.Start with { UnitIds = command.Items.Select(item => item.Unit.UnitId).ToArray() });
