@@ -8,13 +8,13 @@ namespace Plugin.FlowNodes.Production.StateMachines
     {
         public const string DomainName = "Production.Lot";
 
-        private readonly ILogService _logger;
+        private readonly ILogService? _logger;
 
         public LotStageStateMachine(
             string machineId,
             ProductionStage initialState = ProductionStage.Waiting,
-            string displayName = null,
-            ILogService logger = null)
+            string? displayName = null,
+            ILogService? logger = null)
             : base(machineId, DomainName, displayName ?? machineId, initialState)
         {
             _logger = logger;
