@@ -119,8 +119,7 @@ public sealed class WorkOrderSnapshotDto
                 .ToList(),
             LotParameters = lotParameters is null
                 ? []
-                : new Dictionary<string, string>(
-                    lotParameters.ToDictionary(p => p.Key, p => p.Value))
+                : lotParameters.ToDictionary(p => p.Key, p => p.Value)
         };
     }
 
